@@ -214,7 +214,7 @@ namespace IWS940Command
             if (!sp.IsOpen)
                 return;
 
-            int read = sp.Read(recv_buffer,0,sp.BytesToRead);
+            int read = sp.Read(recv_buffer,0,Math.Min(sp.BytesToRead, recv_buffer.Length));
 
             for (int i = 0; i < read; i++)
             {
