@@ -375,11 +375,11 @@ namespace IWS940Command
         protected static void FFT(double[] inRe, double[] inIm)
         {
 	        // The table is rebuilt on every call. For N = 8 it would be 0,4,2,6,1,5,3,7.
-	        int[] bitScrollArray = BitScrollArray(FFT_data_size);
+	        int[] bitReversalArray = BitReversalArray(FFT_data_size);
 
 	        for (int i = 0; i < FFT_data_size; i++) {
-		        FFT_outRe[i] = inRe[bitScrollArray[i]];
-		        FFT_outIm[i] = inIm[bitScrollArray[i]];
+		        FFT_outRe[i] = inRe[bitReversalArray[i]];
+		        FFT_outIm[i] = inIm[bitReversalArray[i]];
 	        }
 
 	        // Stage s combines pairs that are half = 2^(s-1) apart. Groups of butterflies repeat
@@ -427,7 +427,7 @@ namespace IWS940Command
         /// This builds the bit-reversal permutation by doubling. The first i entries are copied
         /// with the next lower reversed bit added. arraySize must be a power of two.
         /// </summary>
-        protected static int[] BitScrollArray(int arraySize)
+        protected static int[] BitReversalArray(int arraySize)
         {
 	        int[] intArray = new int[arraySize];
 
