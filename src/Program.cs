@@ -431,15 +431,15 @@ namespace IWS940Command
         {
 	        int[] intArray = new int[arraySize];
 
-	        int butterflyHSize = arraySize >> 1;
+	        int reversedBit = arraySize >> 1;
 
 	        intArray[0] = 0;
 
 	        for (int i = 1; i < arraySize; i <<= 1) {
 		        for (int j = 0; j < i; j++)
-			        intArray[j + i] = intArray[j] + butterflyHSize;
+			        intArray[j + i] = intArray[j] + reversedBit;
 
-		        butterflyHSize >>= 1;
+		        reversedBit >>= 1;
 	        }
 
 	        return intArray;
